@@ -1,5 +1,5 @@
 using CL.Protocols;
-using CL.Communication.Link;
+using static CL.Communication.Link;
 
 namespace CL.Usb
 {

@@ -5,10 +5,8 @@ using ImmoRRBinterface.Public;
 using CL.Utilities;
 using CL.Usb;
 using ImmoRRBinterface.Internal;
-using CL.Logging;
 using System.IO;
 using CL.Protocols;
-using CL.Device;
 using CL.Usb.WindowsNativeImpl;
 
 namespace ImmoRRBinterface.Internal

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading;
 using CL.Utilities;
 using CL.Usb;
-using CL.Communication.Link;
+using static CL.Communication.Link;
 using CL.Usb.WindowsNativeImpl;
 using CL.Protocols;
 

@@ -1,7 +1,6 @@
 using System;
 using CL.Usb;
 using CL.Protocols;
-using CL.Logging;
 using ImmoRRBinterface.Public;
 using CL.Utilities;
 
