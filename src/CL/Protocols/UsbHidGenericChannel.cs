@@ -57,7 +57,7 @@ namespace CL.Protocols
                 cmd.Unpack(buffer);
 
                 Assert.IsTrue<NackDetected>(cmd.Ack == GenericCommand.ACK, "Nack detected [{0}]", new object[] { cmd.ToString() });
-            } while (cmd.Tag != _lastTagSent && retries < 1);
+            } while (cmd.Tag != _lastTagSent && retries++ < 1);
 
             Assert.IsTrue(cmd.Tag == _lastTagSent, "Invalid tag [{0} vs {1}, {2}]", new object[] { _lastTagSent, cmd.Tag, cmd.ToString() });
             Assert.IsTrue(cmd.Command == expectedCommand, "Invalid command [{0} vs {1}, {2}]", new object[] { expectedCommand, cmd.Command, cmd.ToString() });
