@@ -28,9 +28,7 @@ while True:
         line = line.decode('ascii', 'replace').strip()
         if line.startswith('++'):
             command, _, argument = line[2:].partition(' ')
-            if command == 'rst':
-                address, automatic, pending = None, False, {}
-            elif command == 'addr':
+            if command == 'addr':
                 address = int(argument)
             elif command == 'auto':
                 automatic = argument == '1'

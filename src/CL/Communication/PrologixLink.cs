@@ -66,6 +66,7 @@ namespace CL.Communication
                 _serialPort.Write("++read_tmo_ms 2900\n");
                 _queryDevice = true;
             }
+            _usageCounter++;
         }
 
         public void AllowAutomaticRead(bool setAutomatic)
@@ -82,7 +83,9 @@ namespace CL.Communication
 
         public override void Close()
         {
-            if (_serialPort != null && _serialPort.IsOpen)
+            // The shared port is closed by the last link that uses it.
+            _usageCounter--;
+            if (_usageCounter == 0 && _serialPort != null && _serialPort.IsOpen)
             {
                 _serialPort.WriteLine("++mode 0");
                 _serialPort.Dispose();
