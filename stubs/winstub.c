@@ -173,8 +173,7 @@ static int RunCommand(Device *d, uint8_t command, const uint8_t *p, int length, 
         clock_gettime(CLOCK_MONOTONIC, &d->armedAt);
         break;
     case ExtTriggerGetStatus:
-        memset(reply, 0, 8);
-        if (d->triggerArmed && d->triggerMode != 0x01)
+        if (d->triggerArmed)
         {
             /* The trigger key fires just before this read: ticks since arming, high part in
                units of 0xFFFF. */
@@ -318,13 +317,12 @@ int WriteFile(void *handle, const uint8_t *buffer, int length, int *written, voi
         {
             uint8_t *reply = h->replies[h->replyCount++];
             int payloadLength = buffer[2] < 4 || buffer[2] > REPORT_LENGTH - 1 ? 0 : buffer[2] - 4;
+            memset(reply, 0, REPORT_LENGTH);
             int replyLength = RunCommand(d, buffer[1], buffer + 5, payloadLength, reply + 5);
-            memset(reply, 0, 5);
             reply[1] = buffer[1];
             reply[2] = (uint8_t)(4 + (replyLength < 0 ? 0 : replyLength));
             reply[3] = replyLength < 0 ? 0 : 1;
             reply[4] = buffer[4];
-            if (replyLength < 0) memset(reply + 5, 0, REPORT_LENGTH - 5);
         }
         pthread_cond_broadcast(&_changed);
     }
