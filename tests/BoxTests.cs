@@ -59,10 +59,10 @@ namespace Tests
         public void ProgrammedKeyShowsInConfigAndRefusedKeyNamesCommand()
         {
             var rrb = new ImmoRRBinternal(FirstBox);
-            rrb.SetKey(Key(2, 'Z'));
+            rrb.SetKey(new InternalCommands.SetKey(2, (byte)'Z', InternalCommands.KeyModifier.RightAlt, InternalCommands.PressMode.onDown));
             var key = rrb.Config.Keys["Input 2"];
             Assert.Equal((byte)'Z', key.Key);
-            Assert.Equal((byte)InternalCommands.KeyModifier.LeftShift, key.Payload[2]);
+            Assert.Equal(0x40 | (byte)InternalCommands.KeyModifier.LeftShift, key.Payload[2]);
 
             var error = Assert.Throws<ArgumentException>(() => rrb.SetKey(Key(7, 'x')));
             Assert.Contains("SetKey", error.Message);
@@ -73,13 +73,18 @@ namespace Tests
         public void SetsNameAndReadyLed()
         {
             var rrb = new ImmoRRBinternal(FirstBox);
+            string original = rrb.Config.Name;
             rrb.SetName("Renamed box");
             rrb.SetReadyLed(false);
             var reopened = new ImmoRRBinternal(FirstBox);
             Assert.Equal("Renamed box", reopened.Config.Name);
             Assert.False(reopened.Config.ReadyLedOn);
             rrb.SetReadyLed(true);
+            rrb.SetName(original);
             rrb.Close();
+            reopened.Close();
+            reopened = new ImmoRRBinternal(FirstBox);
+            Assert.Equal(original, reopened.Config.Name);
             reopened.Close();
         }
 

@@ -64,6 +64,9 @@ namespace Tests
             channel.Send(command, 3);
             Assert.Equal(65, link.Written.Length);
             Assert.Equal(new byte[] { 3, 20, 5, 1, command.Tag, 1, 0 }, new ArraySegment<byte>(link.Written, 0, 7));
+            var reportSized = new byte[65];
+            reportSized[1] = 65;
+            Assert.Throws<ClException>(() => channel.Send(new GenericCommand(reportSized), 3));
 
             link.Replies.Enqueue(Report(20, 1, (byte)(command.Tag - 1), 0));
             link.Replies.Enqueue(Report(20, 1, command.Tag, 1));

@@ -64,10 +64,12 @@ namespace Tests
 
         private class SlowReader : TextReader
         {
+            private int _lines = 0;
+
             public override string ReadLine()
             {
                 Thread.Sleep(1000);
-                return "late";
+                return "late line " + ++_lines;
             }
         }
 
@@ -81,6 +83,7 @@ namespace Tests
             try
             {
                 link.Open();
+                Assert.True(link.IsOpen);
                 Console.SetIn(new StringReader("first line\nsecond line\n"));
                 Console.SetOut(written);
 
@@ -98,6 +101,8 @@ namespace Tests
                 Console.SetIn(new SlowReader());
                 link.ReadTimeout = 100;
                 Assert.Null(link.ReadLine());
+                link.ReadTimeout = 5000;
+                Assert.Equal("late line 1", link.ReadLine());
             }
             finally
             {

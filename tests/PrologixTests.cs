@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 
 using CL.Communication;
+using CL.Protocols;
 using Xunit;
 
 namespace Tests
@@ -54,13 +55,16 @@ namespace Tests
         {
             var first = new PrologixLink(5, _port);
             var second = new PrologixLink(22, _port);
+            var channel = new UsbHidGenericChannel(second);
             first.Open();
-            second.Open();
+            channel.Open();
+            Assert.True(channel.IsOpen);
             Assert.Contains("GPIB 5,", Query(first, Gpib.Id));
             Assert.Contains("GPIB 22,", Query(second, Gpib.Id));
             first.Close();
             Assert.Contains("GPIB 22,", Query(second, Gpib.Id));
-            second.Close();
+            channel.Close();
+            Assert.False(channel.IsOpen);
         }
 
         [Fact]

@@ -16,6 +16,9 @@ namespace CL.Communication
 
         private delegate string ReadLineDelegate();
 
+        private ReadLineDelegate _reader = new ReadLineDelegate(Console.ReadLine);
+        private IAsyncResult _pendingRead = null;
+
         public ConsoleLink()
         {
             ReadTimeout = 10000;
@@ -27,11 +30,13 @@ namespace CL.Communication
         public override void Open()
         {
             AllocConsole();
+            IsOpen = true;
         }
 
         public override void Close()
         {
             FreeConsole();
+            IsOpen = false;
         }
 
         public override int ByteToRead
@@ -41,24 +46,27 @@ namespace CL.Communication
 
         public override string ReadLine()
         {
-            ReadLineDelegate reader = new ReadLineDelegate(Console.ReadLine);
+            ReadLineDelegate reader = _reader;
             // ReadLine runs asynchronously so that the wait can be bounded by ReadTimeout, 10 s
-            // here.
-            IAsyncResult result = reader.BeginInvoke(null, null);
+            // here. A read left pending by an earlier timeout is waited on again, so its line is
+            // not lost.
+            if (_pendingRead == null) _pendingRead = reader.BeginInvoke(null, null);
+            IAsyncResult result = _pendingRead;
             result.AsyncWaitHandle.WaitOne(ReadTimeout);
 
-            // On timeout this returns null while the console read is left pending.
+            // On timeout this returns null while the console read stays pending for the next call.
             if (result.IsCompleted)
+            {
+                _pendingRead = null;
                 return reader.EndInvoke(result);
+            }
             else
                 return null;
         }
 
         public override void WriteLine(string str)
         {
-            // Console.WriteLine adds a newline after the ENDLINE already appended, so each call
-            // ends with two line breaks.
-            Console.WriteLine(string.Format("{0}{1}", str, ENDLINE));
+            Console.Write(string.Format("{0}{1}", str, ENDLINE));
         }
 
         public override int BufferInSize

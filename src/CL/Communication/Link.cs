@@ -65,11 +65,13 @@ namespace CL.Communication
         }
 
         /// <summary>
-        /// Reads one line and copies at most count bytes; the rest of a longer line is dropped.
+        /// Reads one line and copies at most count bytes; the rest of a longer line is dropped. No
+        /// line read (a timeout) gives 0.
         /// </summary>
         public virtual int Read(byte[] buffer, int offset, int count)
         {
             string line = ReadLine();
+            if (line == null) return 0;
             byte[] data = Encoding.ASCII.GetBytes(line);
             int length = Math.Min(count, data.Length);
             Buffer.BlockCopy(data, 0, buffer, offset, length);

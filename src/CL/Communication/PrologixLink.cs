@@ -67,6 +67,7 @@ namespace CL.Communication
                 _queryDevice = true;
             }
             _usageCounter++;
+            IsOpen = true;
         }
 
         public void AllowAutomaticRead(bool setAutomatic)
@@ -85,6 +86,7 @@ namespace CL.Communication
         {
             // The shared port is closed by the last link that uses it.
             _usageCounter--;
+            IsOpen = false;
             if (_usageCounter == 0 && _serialPort != null && _serialPort.IsOpen)
             {
                 _serialPort.WriteLine("++mode 0");

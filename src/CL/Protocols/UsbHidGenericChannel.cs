@@ -22,10 +22,10 @@ namespace CL.Protocols
         public override void Send(GenericCommand cmd, byte report)
         {
             byte[] payload = cmd.Pack();
-            Assert.IsTrue(payload.Length <= _link.BufferOutSize, "UsbHidGenericProtocol payload buffer is too big. {0}", new object[] { payload.Length });
+            Assert.IsTrue(payload.Length < _link.BufferOutSize, "UsbHidGenericProtocol payload buffer is too big. {0}", new object[] { payload.Length });
 
-            // Every write is a full BufferOutSize report, so the payload can be at most
-            // BufferOutSize bytes and the report id is added on top.
+            // Every write is a full BufferOutSize report that starts with the report id, so the
+            // payload can be at most BufferOutSize - 1 bytes.
             byte[] buffer = new byte[_link.BufferOutSize];
             buffer[0] = report;
             Array.Copy(payload, 0, buffer, 1, payload.Length);

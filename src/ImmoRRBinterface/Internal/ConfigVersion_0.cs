@@ -34,9 +34,9 @@ namespace ImmoRRBinterface.Internal
         {
             get
             {
-                // The read covers 18 bytes from offset 2 while the setter writes 17, so byte 19,
-                // the key count, is inside the range read.
-                return Utilities.GetAnsiString(ConfigData, 2, 18);
+                // The read covers the 17 bytes that the setter writes, so byte 19, the key count,
+                // stays outside.
+                return Utilities.GetAnsiString(ConfigData, 2, 17);
             }
             set
             {
@@ -148,6 +148,7 @@ namespace ImmoRRBinterface.Internal
                     }
                     catch
                     {
+                        _keys = null;
                         throw new Exception("Device not properly programmed. Please contact the us! [Err=0x201]");
                     }
                 }

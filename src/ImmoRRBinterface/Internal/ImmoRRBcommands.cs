@@ -31,11 +31,7 @@ namespace ImmoRRBinterface.Internal
             LeftGui = 0x08,
             RightControl = 0x10,
             RightShift = 0x20,
-            /// <summary>
-            /// RightAlt includes the LeftAlt bit (0x44), so it cannot be told apart from LeftAlt by
-            /// testing 0x04 alone.
-            /// </summary>
-            RightAlt = 0x40 | 0x04,
+            RightAlt = 0x40,
             RightGui = 0x80
         }
 
@@ -121,9 +117,9 @@ namespace ImmoRRBinterface.Internal
 
             public KeyModifier Modifier
             {
-                // Bit 0x02 (LeftShift) is cleared on read, so a shift added for an uppercase
-                // letter, or requested explicitly, is not reported back.
-                get { return (KeyModifier)(Payload[2] & ~0x02); }
+                // Bit 0x02 (LeftShift) is cleared on read for an uppercase letter, so the shift
+                // added for it, or requested explicitly with it, is not reported back.
+                get { return (KeyModifier)(Key >= 'A' && Key <= 'Z' ? Payload[2] & ~0x02 : Payload[2]); }
             }
 
             public PressMode Mode

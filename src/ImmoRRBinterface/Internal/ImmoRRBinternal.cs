@@ -141,6 +141,7 @@ namespace ImmoRRBinterface.Internal
             var response = (ImmoRrbCommands.SetDeviceName)ExecuteCommand<ImmoRrbCommands.SetDeviceName>(_device, new ImmoRrbCommands.SetDeviceName(name));
             // The box echoes the stored name; a mismatch means it was not applied.
             Assert.IsTrue(response.Name == name, ("Wrong  device name in the response {0}"), response.Name);
+            Config.Name = name;
         }
 
         public void SetReadyLed(bool readyLedOn)

@@ -26,7 +26,7 @@ namespace ImmoRRBinterface.Public
             LeftGui = 0x08,
             RightControl = 0x10,
             RightShift = 0x20,
-            RightAlt = 0x40 | 0x04,
+            RightAlt = 0x40,
             RightGui = 0x80
         }
 

@@ -17,6 +17,9 @@ namespace CL.Usb.WindowsNativeImpl
         private IntPtr _handle = IntPtr.Zero;
         private int _bufferInSize = 0;
         private int _bufferOutSize = 0;
+        private ReadReportDelegate _pendingReader = null;
+        private byte[] _pendingReport = null;
+        private IAsyncResult _pendingRead = null;
 
         public UsbHidDeviceImpl(string path)
         {
@@ -134,6 +137,7 @@ namespace CL.Usb.WindowsNativeImpl
         {
             if (!IsOpen) return;
             IsOpen = false;
+            _pendingRead = null;
             UsbHidNative.CloseHandle(_handle);
             _handle = IntPtr.Zero;
         }
@@ -143,15 +147,20 @@ namespace CL.Usb.WindowsNativeImpl
         /// </summary>
         public override int Read(byte[] buffer, int offset, int count)
         {
-            ReadReportDelegate reader = new ReadReportDelegate(ReadReport);
-            byte[] report = new byte[_bufferInSize];
-            // ReadFile blocks, so it runs asynchronously and the wait is bounded by ReadTimeout.
-            IAsyncResult result = reader.BeginInvoke(report, null, null);
-            result.AsyncWaitHandle.WaitOne(ReadTimeout);
-            if (!result.IsCompleted) return 0;
+            // ReadFile blocks, so it runs asynchronously and the wait is bounded by ReadTimeout. A
+            // read left pending by a timeout is waited on by the next Read, so its report is kept.
+            if (_pendingRead == null)
+            {
+                _pendingReader = new ReadReportDelegate(ReadReport);
+                _pendingReport = new byte[_bufferInSize];
+                _pendingRead = _pendingReader.BeginInvoke(_pendingReport, null, null);
+            }
+            _pendingRead.AsyncWaitHandle.WaitOne(ReadTimeout);
+            if (!_pendingRead.IsCompleted) return 0;
 
-            int read = Math.Min(reader.EndInvoke(result), count);
-            Array.Copy(report, 0, buffer, offset, read);
+            int read = Math.Min(_pendingReader.EndInvoke(_pendingRead), count);
+            _pendingRead = null;
+            Array.Copy(_pendingReport, 0, buffer, offset, read);
             return read;
         }
 
