@@ -53,7 +53,7 @@ namespace ImmoRRBinterface.Internal
 				Command = (int)Commands.GetVersion;
 				Payload = new byte[0];
 				// Every command frame is a 4-byte header plus its payload.
-				Length = 4 + Payload.Length;
+				Length = HEADER_LEN + Payload.Length;
 				Ack = GenericCommand.ACK;
 			}
 
@@ -71,7 +71,7 @@ namespace ImmoRRBinterface.Internal
             {
                 Command = (int)Commands.Reset;
                 Payload = new byte[0];
-                Length = 4 + Payload.Length;
+                Length = HEADER_LEN + Payload.Length;
                 Ack = GenericCommand.ACK;
             }
         }

@@ -60,7 +60,7 @@ namespace ImmoRRBinterface.Internal
             {
                 Command = (int)Commands.GetDeviceConfig;
                 Payload = new byte[0];
-                Length = 4 + Payload.Length;
+                Length = HEADER_LEN + Payload.Length;
                 Ack = GenericCommand.ACK;
             }
 
@@ -78,7 +78,7 @@ namespace ImmoRRBinterface.Internal
             {
                 Command = (int)Commands.GetKeysMap;
                 Payload = new byte[0];
-                Length = 4 + Payload.Length;
+                Length = HEADER_LEN + Payload.Length;
                 Ack = GenericCommand.ACK;
             }
         }
@@ -102,7 +102,7 @@ namespace ImmoRRBinterface.Internal
                 // plus shift.
                 if (key >= 'A' && key <= 'Z') modifier |= KeyModifier.LeftShift;
                 Payload = new byte[] { id, key, (byte)modifier, (byte)mode };
-                Length = 4 + Payload.Length;
+                Length = HEADER_LEN + Payload.Length;
                 Ack = GenericCommand.ACK;
             }
 
@@ -154,7 +154,7 @@ namespace ImmoRRBinterface.Internal
                 // Non-ASCII characters are encoded as '?', so a reply will differ from such an
                 // input name.
                 Array.Copy(Encoding.ASCII.GetBytes(name), 0, Payload, 1, name.Length);
-                Length = 4 +  Payload.Length;
+                Length = HEADER_LEN + Payload.Length;
                 Ack = GenericCommand.ACK;
             }
 
@@ -176,7 +176,7 @@ namespace ImmoRRBinterface.Internal
             {
                 Command = (int)Commands.PingPong;
                 Payload = new byte[0];
-                Length = 4 + Payload.Length;
+                Length = HEADER_LEN + Payload.Length;
                 Ack = GenericCommand.ACK;
             }
         }
@@ -188,7 +188,7 @@ namespace ImmoRRBinterface.Internal
             {
                 Command = (int)Commands.DisableBenchmarkTrigger;
                 Payload = new byte[0];
-                Length = 4 + Payload.Length;
+                Length = HEADER_LEN + Payload.Length;
                 Ack = GenericCommand.ACK;
             }
         }
@@ -207,7 +207,7 @@ namespace ImmoRRBinterface.Internal
                 // The input key goes first and the trigger key second, the reverse of the
                 // parameter order.
                 Payload = new byte[] { inputKeyId, triggerKeyId };
-                Length = 4 + Payload.Length;
+                Length = HEADER_LEN + Payload.Length;
                 Ack = GenericCommand.ACK;
             }
 
@@ -230,7 +230,7 @@ namespace ImmoRRBinterface.Internal
                 Command = (int)Commands.SetLed;
                 // The ready light is on only for a payload byte of exactly 1.
                 Payload = new byte[] { readyLedOn ? ((byte)1) : ((byte)0) };
-                Length = 4 + Payload.Length;
+                Length = HEADER_LEN + Payload.Length;
                 Ack = GenericCommand.ACK;
             }
 

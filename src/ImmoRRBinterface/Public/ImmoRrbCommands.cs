@@ -71,7 +71,7 @@ namespace ImmoRRBinterface.Public
             {
                 Command = (int)Commands.ExtTriggerSet;
                 Payload = new byte[] { triggerKeyId, (byte)mode };
-                Length = 4 + Payload.Length;
+                Length = HEADER_LEN + Payload.Length;
                 Ack = GenericCommand.ACK;
             }
 
@@ -93,7 +93,7 @@ namespace ImmoRRBinterface.Public
             {
                 Command = (int)Commands.ExtTriggerArm;
                 Payload = new byte[0];
-                Length = 4 + Payload.Length;
+                Length = HEADER_LEN + Payload.Length;
                 Ack = GenericCommand.ACK;
             }
         }
@@ -105,7 +105,7 @@ namespace ImmoRRBinterface.Public
             {
                 Command = (int)Commands.ExtTriggerGetStatus;
                 Payload = new byte[0];
-                Length = 4 + Payload.Length;
+                Length = HEADER_LEN + Payload.Length;
                 Ack = GenericCommand.ACK;
             }
 
@@ -181,7 +181,7 @@ namespace ImmoRRBinterface.Public
             {
                 Command = (int)Commands.SetSensorPort;
                 Payload = new byte[] { (byte)dir, (byte)p };
-                Length = 4 + Payload.Length;
+                Length = HEADER_LEN + Payload.Length;
                 Ack = GenericCommand.ACK;
             }
 
@@ -202,7 +202,7 @@ namespace ImmoRRBinterface.Public
             {
                 Command = (int)Commands.StoreCurrentConfig;
                 Payload = new byte[0];
-                Length = 4 + Payload.Length;
+                Length = HEADER_LEN + Payload.Length;
                 Ack = GenericCommand.ACK;
             }
         }
