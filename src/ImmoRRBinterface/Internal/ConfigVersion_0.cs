@@ -130,7 +130,7 @@ namespace ImmoRRBinterface.Internal
                         _keys = new Dictionary<string, ImmoRrbCommands.SetKey>();
                         // Each key takes 4 bytes: id, key code, modifier and press mode. The loop
                         // stops at KeyNumber * 4 bytes, so KeysData must be at least that long.
-                        for (int i = 0, j = 0; j < KeyNumber * 4; i++)
+                        for (int i = 0, j = 0; j < KeyNumber * ImmoRrbCommands.SetKey.SIZE; i++)
                         {
                             ImmoRrbCommands.SetKey element = new ImmoRrbCommands.SetKey((byte)KeysData[j], (byte)KeysData[j + 1], (ImmoRrbCommands.KeyModifier)(int)KeysData[j + 2], (ImmoRrbCommands.PressMode)(int)KeysData[j + 3]);
                             // An id of 0xff marks an unprogrammed slot, which is replaced by a
@@ -163,7 +163,7 @@ namespace ImmoRRBinterface.Internal
 
                 // KeysData is rebuilt at KeyNumber * 4 bytes in the dictionary's order, replacing
                 // the buffer read from the device.
-                KeysData = new byte[KeyNumber * 4];
+                KeysData = new byte[KeyNumber * ImmoRrbCommands.SetKey.SIZE];
 
                 int num = 0;
                 foreach (KeyValuePair<string, ImmoRrbCommands.SetKey> pair in _keys) 

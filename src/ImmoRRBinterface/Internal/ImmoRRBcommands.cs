@@ -117,9 +117,9 @@ namespace ImmoRRBinterface.Internal
 
             public KeyModifier Modifier
             {
-                // Bit 0x02 (LeftShift) is cleared on read for an uppercase letter, so the shift
+                // The LeftShift bit is cleared on read for an uppercase letter, so the shift
                 // added for it, or requested explicitly with it, is not reported back.
-                get { return (KeyModifier)(Key >= 'A' && Key <= 'Z' ? Payload[2] & ~0x02 : Payload[2]); }
+                get { return (KeyModifier)(Key >= 'A' && Key <= 'Z' ? Payload[2] & ~(int)KeyModifier.LeftShift : Payload[2]); }
             }
 
             public PressMode Mode
