@@ -46,11 +46,10 @@ namespace CL.Communication
 
         public override string ReadLine()
         {
-            ReadLineDelegate reader = _reader;
             // ReadLine runs asynchronously so that the wait can be bounded by ReadTimeout, 10 s
             // here. A read left pending by an earlier timeout is waited on again, so its line is
             // not lost.
-            if (_pendingRead == null) _pendingRead = reader.BeginInvoke(null, null);
+            if (_pendingRead == null) _pendingRead = _reader.BeginInvoke(null, null);
             IAsyncResult result = _pendingRead;
             result.AsyncWaitHandle.WaitOne(ReadTimeout);
 
@@ -58,7 +57,7 @@ namespace CL.Communication
             if (result.IsCompleted)
             {
                 _pendingRead = null;
-                return reader.EndInvoke(result);
+                return _reader.EndInvoke(result);
             }
             else
                 return null;

@@ -57,8 +57,8 @@ namespace ImmoRRBinterface.Internal
 
         public override byte DebounceThreshold
         {
-            get { return (byte)((int)ConfigData[1]); }
-            set { ConfigData[1] = (byte)value; }
+            get { return ConfigData[1]; }
+            set { ConfigData[1] = value; }
         }
 
          public override ImmoRrbCommands.PriceSegment PriceSegment
@@ -77,15 +77,15 @@ namespace ImmoRRBinterface.Internal
 
          public override byte KeyNumber
          {
-             get { return (byte)ConfigData[19]; }
-             set { ConfigData[19] = (byte)value; }
+             get { return ConfigData[19]; }
+             set { ConfigData[19] = value; }
          }
 
          public override bool ReadyLedOn
          {
              get
              {
-                 return ConfigData[20] == 1 ? true : false;
+                 return ConfigData[20] == 1;
              }
              set
              {
@@ -132,10 +132,10 @@ namespace ImmoRRBinterface.Internal
                         // stops at KeyNumber * 4 bytes, so KeysData must be at least that long.
                         for (int i = 0, j = 0; j < KeyNumber * ImmoRrbCommands.SetKey.SIZE; i++)
                         {
-                            ImmoRrbCommands.SetKey element = new ImmoRrbCommands.SetKey((byte)KeysData[j], (byte)KeysData[j + 1], (ImmoRrbCommands.KeyModifier)(int)KeysData[j + 2], (ImmoRrbCommands.PressMode)(int)KeysData[j + 3]);
+                            ImmoRrbCommands.SetKey element = new ImmoRrbCommands.SetKey(KeysData[j], KeysData[j + 1], (ImmoRrbCommands.KeyModifier)KeysData[j + 2], (ImmoRrbCommands.PressMode)KeysData[j + 3]);
                             // An id of 0xff marks an unprogrammed slot, which is replaced by a
                             // default key that uses its index as the id.
-                            if (element.Id == 0xff) element = new ImmoRrbCommands.SetKey((byte)i, (byte)0x3f, ImmoRrbCommands.KeyModifier.None, ImmoRrbCommands.PressMode.onDown);
+                            if (element.Id == 0xff) element = new ImmoRrbCommands.SetKey((byte)i, 0x3f, ImmoRrbCommands.KeyModifier.None, ImmoRrbCommands.PressMode.onDown);
                             string lbl = "";
                             if (element.Id == 0) lbl = "Input Left"; else if (element.Id == 1) lbl = "Input Right"; else lbl = string.Format("Input {0}",element.Id);
                             // Two keys with the same id give the same label, so Add throws and

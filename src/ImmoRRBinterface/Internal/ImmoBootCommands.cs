@@ -60,7 +60,7 @@ namespace ImmoRRBinterface.Internal
             public ImageVersion Version { get {
                 // The revision is two bytes little-endian: Payload[2]=0x04 and Payload[3]=0x01
                 // give 260.
-                return new ImageVersion( (int)Payload[0], (int)Payload[1], Payload[3] << 8 | Payload[2] );
+                return new ImageVersion( Payload[0], Payload[1], Payload[3] << 8 | Payload[2] );
             }}
 		}
 

@@ -146,7 +146,7 @@ namespace ImmoRRBinterface.Internal
 
         public void SetReadyLed(bool readyLedOn)
         {
-            var response = (ImmoRrbCommands.SetLed)ExecuteCommand<ImmoRrbCommands.SetLed>(_device, new ImmoRrbCommands.SetLed(readyLedOn));
+            ExecuteCommand<ImmoRrbCommands.SetLed>(_device, new ImmoRrbCommands.SetLed(readyLedOn));
         }
 
         public void Reboot()

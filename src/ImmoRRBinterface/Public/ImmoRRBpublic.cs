@@ -106,8 +106,7 @@ namespace ImmoRRBinterface.Public
 
         public ImmoRrbCommands.GetExtTriggerStatus GetTriggerStatus()
         {
-            var response = new ImmoRrbCommands.GetExtTriggerStatus();
-            return (ImmoRrbCommands.GetExtTriggerStatus)this.ExecuteCommand<ImmoRrbCommands.GetExtTriggerStatus>(_device, response);
+            return (ImmoRrbCommands.GetExtTriggerStatus)this.ExecuteCommand<ImmoRrbCommands.GetExtTriggerStatus>(_device, new ImmoRrbCommands.GetExtTriggerStatus());
         }
         
         /// <summary>
@@ -116,7 +115,6 @@ namespace ImmoRRBinterface.Public
         /// </summary>
         public ImmoRrbCommands.GetExtTriggerStatus WaitAcquisition()
         {
-            var response = new ImmoRrbCommands.GetExtTriggerStatus();
             ImmoRrbCommands.GetExtTriggerStatus status = null;
             while (true)
             {
