@@ -9,7 +9,7 @@ namespace CL.Protocols
     {
         public InvalidTag(string message) : base(message) { }
 
-        public InvalidTag(byte excpected, byte received)
-            : base("Invalid tag [{0} vs {1}]", new object[] { excpected, received }) { }
+        public InvalidTag(byte expected, byte received)
+            : base("Invalid tag [{0} vs {1}]", new object[] { expected, received }) { }
     }
 }
