@@ -14,7 +14,7 @@ using PublicCommands = ImmoRRBinterface.Public.ImmoRrbCommands;
 namespace Tests
 {
     /// <summary>
-    /// The box jobs through ImmoRRBinternal and ImmoRRBpublic, on the stand-in boxes.
+    /// What callers do with a box through ImmoRRBinternal and ImmoRRBpublic, on the stand-in boxes.
     /// </summary>
     public class BoxTests
     {
