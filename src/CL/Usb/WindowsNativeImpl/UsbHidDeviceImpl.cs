@@ -17,13 +17,14 @@ namespace CL.Usb.WindowsNativeImpl
         private IntPtr _handle = IntPtr.Zero;
         private int _bufferInSize = 0;
         private int _bufferOutSize = 0;
-        private ReadReportDelegate _pendingReader = null;
+        private readonly ReadReportDelegate _reader;
         private byte[] _pendingReport = null;
         private IAsyncResult _pendingRead = null;
 
         public UsbHidDeviceImpl(string path)
         {
             Path = path;
+            _reader = new ReadReportDelegate(ReadReport);
         }
 
         /// <summary>
@@ -151,14 +152,13 @@ namespace CL.Usb.WindowsNativeImpl
             // read left pending by a timeout is waited on by the next Read, so its report is kept.
             if (_pendingRead == null)
             {
-                _pendingReader = new ReadReportDelegate(ReadReport);
                 _pendingReport = new byte[_bufferInSize];
-                _pendingRead = _pendingReader.BeginInvoke(_pendingReport, null, null);
+                _pendingRead = _reader.BeginInvoke(_pendingReport, null, null);
             }
             _pendingRead.AsyncWaitHandle.WaitOne(ReadTimeout);
             if (!_pendingRead.IsCompleted) return 0;
 
-            int read = Math.Min(_pendingReader.EndInvoke(_pendingRead), count);
+            int read = Math.Min(_reader.EndInvoke(_pendingRead), count);
             _pendingRead = null;
             Array.Copy(_pendingReport, 0, buffer, offset, read);
             return read;
